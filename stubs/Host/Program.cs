@@ -167,7 +167,8 @@ internal static class Program
 
     /// <summary>
     /// The visible UI as a screen would show it: for each top object, its texts and named images
-    /// line by line from the top, those side by side joined with " | ".
+    /// line by line from the top, those side by side joined with " | "; then the cursor and the
+    /// game's input modes.
     /// </summary>
     private static void Print()
     {
@@ -195,5 +196,6 @@ internal static class Program
             foreach (var line in lines)
                 Console.WriteLine("  " + string.Join(" | ", line.OrderBy(i => i.x).Select(i => i.text)));
         }
+        Console.WriteLine($"  (cursor {(CursorManager.isCursorForceUnlocked ? "free" : "locked")}, input {InputManager.CurrentModeMask})");
     }
 }

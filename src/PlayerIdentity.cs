@@ -210,12 +210,12 @@ namespace BonkBook
 
         /// <summary>
         /// There is at most one entry per PlayerInfo, matched by reference; a repeat call
-        /// overwrites its key in place.
+        /// overwrites its key in place unless the key rose in rank, which Poll announces.
         /// </summary>
         private static void Track(PlayerInfo info, string key)
         {
             foreach (PendingPlayer p in Pending)
-                if (p.Player == info) { p.Key = key; return; }
+                if (p.Player == info) { if (Rank(key) <= Rank(p.Key)) p.Key = key; return; }
             Pending.Add(new PendingPlayer { Player = info, Key = key });
         }
 

@@ -74,6 +74,7 @@ internal static class Program
             case "local": GameManager.LocalPlayerInfo = NewPlayer(word); Mirror.NetworkClient.active = true; break;
             case "join": GameManager.RemotePlayers.Add(NewPlayer(word)); break;
             case "leave": GameManager.RemotePlayers.Remove(Player(word[1])); break;
+            case "eos": Player(word[1]).PlayerId.EosProductUserId = new ProductUserId(word[2]); break;
             case "link": BEosLobbyManager.SteamIdByPuid[Player(word[1]).PlayerId.EosProductUserId.ToString()] = word[2]; break;
             case "disconnect": Mirror.NetworkClient.active = false; GameManager.RemotePlayers.Clear(); GameManager.LocalPlayerInfo = null; break;
             case "course" when word[1] == "start": CourseManager.StartCourse(); break;

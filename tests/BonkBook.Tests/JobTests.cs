@@ -90,6 +90,12 @@ public class JobTests
         Assert.Null(stats["Opponents"][Carol]);
         Assert.Equal(1, (int)stats["Opponents"]["steam:76561198000000003"]["KnockedOutByMe"]);
         Assert.Equal("76561198000000003", (string)stats["SteamIdByPuid"]["CAROL"]);
+
+        // A name key that rose to eos: is merged even when a knockout resolves the new key first.
+        using var late = new HostRun();
+        output = late.Play(Lobby + "join - Dave 4\nko Me Dave\nwait 2.5\neos Dave DAVE\nko Me Dave\nwait 2.5");
+        Assert.Contains("Merged stats for Dave: name:Dave -> eos:DAVE", output);
+        Assert.Equal(2, (int)late.Stats["Opponents"]["eos:DAVE"]["KnockedOutByMe"]);
     }
 
     [Fact]

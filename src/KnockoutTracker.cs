@@ -68,6 +68,8 @@ namespace BonkBook
         // Whether a stats file existed when this PC started; with the sync marker present, its
         // absence means the file was deleted on purpose.
         private bool _localFileAtLoad;
+        // Whether the stats file was written by a newer Bonk Book: it is then never overwritten.
+        private bool _localTooNew;
         private bool _matchCounted;
         private bool _holePlayed;
         private bool _togetherBroken;
@@ -552,6 +554,12 @@ namespace BonkBook
 
                 if (persisted == null)
                 {
+                    if (tooNew)
+                    {
+                        _localTooNew = true;
+                        Plugin.Log.LogWarning($"{error}; leaving it untouched, so this session's stats are not saved.");
+                        return;
+                    }
                     BackUpAndStartFresh(error ?? "stats file could not be read");
                     return;
                 }
@@ -1047,6 +1055,7 @@ namespace BonkBook
 
         private void Save(bool upload, bool stamp)
         {
+            if (_localTooNew) return; // never overwrite data this version cannot read
             // Both are set before the attempt; a failure sets _dirty again, so Tick retries after
             // another SaveIntervalSeconds.
             _lastSaveTime = Time.realtimeSinceStartup;

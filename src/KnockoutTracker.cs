@@ -655,10 +655,10 @@ namespace BonkBook
             }
             int schema = schemaIn.Value;
             // Only schemas this plugin understands (v0/v1/v2/v3 migrate).
-            if (schema > 3)
+            if (schema > PersistedStats.CurrentSchemaVersion)
             {
                 tooNew = true;
-                error = $"stats file schema {schema} is newer than this plugin supports ({3})";
+                error = $"stats file schema {schema} is newer than this plugin supports ({PersistedStats.CurrentSchemaVersion})";
                 return null;
             }
             var persisted = json.ToObject<PersistedStats>();
@@ -666,8 +666,8 @@ namespace BonkBook
 
             persisted.Normalize();
             persisted.SteamIdByPuid ??= new Dictionary<string, string>();
-            // Set after Normalize so the next save writes schema 3 whatever was read.
-            persisted.SchemaVersion = 3; // migrated to the current schema
+            // Set after Normalize so the next save writes the current schema whatever was read.
+            persisted.SchemaVersion = PersistedStats.CurrentSchemaVersion; // migrated to the current schema
             // Runs on every parse, so rows split by a mapping saved earlier are joined on load.
             FoldAliases(persisted); // a player split across eos:/steam: rows returns together
             return persisted;

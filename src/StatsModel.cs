@@ -14,7 +14,7 @@ internal static class StatsModel
 {
     // ------------------------------------------------------------------ state
 
-    public static int Tab = 0;
+    public static int Tab = TabLobby;
     /// <summary>
     /// Indexed by Tab, so Tab must stay TabLobby (0) or TabRivals (1). Each tab keeps its own
     /// range, and UserPicked marks which of the two the user set this session.
@@ -40,8 +40,8 @@ internal static class StatsModel
     {
         // A range the user chose survives reopening. Otherwise the Lobby tab follows whether a
         // match is running each time the menu opens.
-        if (!UserPicked[0]) Picked[0] = InMatch ? StatsRange.Match : StatsRange.Session;
-        if (!UserPicked[1]) Picked[1] = StatsRange.AllTime;
+        if (!UserPicked[TabLobby]) Picked[TabLobby] = InMatch ? StatsRange.Match : StatsRange.Session;
+        if (!UserPicked[TabRivals]) Picked[TabRivals] = StatsRange.AllTime;
     }
 
     /// <summary>

@@ -56,7 +56,7 @@ public sealed class SteamCloud
     public bool PollReady(float now)
     {
         if (_state != State.Waiting || now < _nextPoll) return false;
-        _nextPoll = now + 1f;
+        _nextPoll = now + PollSeconds;
         // The give-up clock starts at the first poll, not at construction.
         if (_waitStarted < 0f) _waitStarted = now;
         try

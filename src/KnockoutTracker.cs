@@ -84,7 +84,7 @@ namespace BonkBook
         private bool _wasConnected;
         private bool _courseStateBroken;
 
-        private readonly List<(ulong, ResolvedPlayer, bool)> _togetherScratch = new List<(ulong, ResolvedPlayer, bool)>(4);
+        private readonly List<(ulong guid, ResolvedPlayer player, bool local)> _togetherScratch = new List<(ulong guid, ResolvedPlayer player, bool local)>(4);
 
         private const int BackupsKept = 5;
 
@@ -277,9 +277,9 @@ namespace BonkBook
                     together = 0;
                     foreach (var entry in _togetherScratch)
                     {
-                        var p = entry.Item2;
-                        // Entries with the third item set or without a key are skipped.
-                        if (entry.Item3 || string.IsNullOrEmpty(p.Key)) continue;
+                        var p = entry.player;
+                        // The local player and entries without a key are skipped.
+                        if (entry.local || string.IsNullOrEmpty(p.Key)) continue;
                         var o = view.GetOpponent(in p);
                         if (hole) o.HolesTogether++; else o.MatchesTogether++;
                         together++;

@@ -102,7 +102,7 @@ internal static class StatsModel
     /// Who is in the lobby, read from the lobby's player list plus our own identity. False when the
     /// list could not be read; the caller keeps what it had.
     /// </summary>
-    public static bool ReadLobby(List<LobbyPlayer> result, StatsView view, List<(ulong, ResolvedPlayer, bool)> scratch)
+    public static bool ReadLobby(List<LobbyPlayer> result, StatsView view, List<(ulong guid, ResolvedPlayer player, bool local)> scratch)
     {
         result.Clear();
         var ok = true;

@@ -34,7 +34,7 @@ internal sealed class NativeStatsMenu
 
     private readonly List<StatsModel.LobbyPlayer> _players = new();
     private readonly List<StatsModel.LobbyPlayer> _read = new();
-    private readonly List<(ulong, ResolvedPlayer, bool)> _scratch = new();
+    private readonly List<(ulong guid, ResolvedPlayer player, bool local)> _scratch = new();
     private bool _interactive;
     private int _shownVersion = -1;
     private int _scroll;

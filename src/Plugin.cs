@@ -72,10 +72,7 @@ namespace BonkBook
 
             KnockoutTracker.MoveOldSyncedFlag(Config.ConfigFilePath);
             string savePath = KnockoutTracker.DefaultSavePath;
-            string oldSavePath = KnockoutTracker.OldSavePath;
-            bool cloudEnabled = steamCloud.Value;
-            string disableHint = "[Storage] SteamCloud = false";
-            Tracker = new KnockoutTracker(savePath, oldSavePath, new SteamCloud(cloudEnabled, disableHint));
+            Tracker = new KnockoutTracker(savePath, KnockoutTracker.OldSavePath, new SteamCloud(steamCloud.Value, "[Storage] SteamCloud = false"));
             // The tracker exists and is loaded before any hook is patched, so a hook that fires
             // never sees a null Tracker.
             Tracker.Load();

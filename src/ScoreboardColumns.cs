@@ -859,12 +859,12 @@ internal static class ScoreboardColumns
         labelRt.anchoredPosition = Vector2.zero; // moved afterwards by AlignHeaderLabel
         text = labelCell.AddComponent<TextMeshProUGUI>();
         text.font = style!.font;
-        if (style!.fontSharedMaterial != null)
-            text.fontSharedMaterial = style!.fontSharedMaterial;
-        text.color = style!.color;
+        if (style.fontSharedMaterial != null)
+            text.fontSharedMaterial = style.fontSharedMaterial;
+        text.color = style.color;
         text.fontStyle = FontStyles.Bold;
         // Example: a style size of 36 gives 25.2, clamped to 20; size 14 gives 9.8, raised to 12.
-        text.fontSize = Mathf.Clamp(style!.fontSize * 0.7f, 12f, 20f);
+        text.fontSize = Mathf.Clamp(style.fontSize * 0.7f, 12f, 20f);
         text.enableAutoSizing = true;
         text.fontSizeMax = text.fontSize;
         text.fontSizeMin = 10f;
@@ -1172,7 +1172,7 @@ internal static class ScoreboardColumns
         bool local = row.Guid != 0 && row.Guid == PlayerIdentity.LocalGuid;
         string? key = null;
         if (row.Guid != 0 && !local)
-            key ??= PlayerIdentity.Resolve(row.Guid).Key;
+            key = PlayerIdentity.Resolve(row.Guid).Key;
 
         // Taken always reads the current match, whatever range is configured; only vs You follows
         // the range.

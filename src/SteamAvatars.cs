@@ -20,12 +20,11 @@ internal static class SteamAvatars
 
     public static Sprite? For(string key)
     {
-        Sprite? sprite = null;
-        if (sprite != null || _broken) return sprite;
-        if (!PlayerIdentity.SteamIdOf(key, out var steamId)) return sprite;   // non-Steam key: no Steam icon to have
+        if (_broken) return null;
+        if (!PlayerIdentity.SteamIdOf(key, out var steamId)) return null;   // non-Steam key: no Steam icon to have
         // Only real sprites are cached. A null result is requested again on a later call, for
         // example once Steam is up.
-        if (BySteamId.TryGetValue(steamId, out sprite) && sprite != null) return sprite;
+        if (BySteamId.TryGetValue(steamId, out var sprite) && sprite != null) return sprite;
         try
         {
             sprite = Load(steamId);

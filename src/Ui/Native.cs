@@ -146,8 +146,7 @@ internal sealed class NativeTheme
             foreach (var candidate in Resources.FindObjectsOfTypeAll<Scoreboard>())
             {
                 if (candidate == null) continue;
-                var candidateScene = candidate.gameObject.scene;
-                if (candidateScene.IsValid()) { sb = candidate; break; }
+                if (candidate.gameObject.scene.IsValid()) { sb = candidate; break; }
                 asset ??= candidate;
             }
             if (sb == null && asset != null) { sb = asset; origin = "loaded prefab"; }
@@ -168,7 +167,7 @@ internal sealed class NativeTheme
         {
             // TryFrom has already copied the harvested tint over the default. HSV value under 0.6
             // counts as dark, and alpha under 0.8 as see-through.
-            Color.RGBToHSV(t.Panel.Color, out _, out var panelSat, out var panelValue);
+            Color.RGBToHSV(t.Panel.Color, out _, out _, out var panelValue);
             // A dark or see-through background is refused and the designed
             // default is restored.
             if (t.Panel.Color.a < 0.8f || panelValue < 0.6f) t.Panel = defaultPanel;

@@ -3,7 +3,7 @@ using System.IO;
 using Xunit;
 using static HostRun;
 
-/// <summary>The rules the jobs rest on: what is counted or ignored, ranges, sorting, cloud reconciling, keys.</summary>
+/// <summary>The rules the features rest on: what is counted or ignored, ranges, sorting, cloud reconciling, keys.</summary>
 public class RuleTests
 {
     [Fact]

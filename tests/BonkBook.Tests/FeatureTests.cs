@@ -3,8 +3,8 @@ using System.IO;
 using Xunit;
 using static HostRun;
 
-/// <summary>One short test for each job of the plug-in, run as a player would through the host.</summary>
-public class JobTests
+/// <summary>One short test for each feature of the plug-in, run as a player would through the host.</summary>
+public class FeatureTests
 {
     [Fact]
     public void Start_AppliesAllTenHooksAndLoads()
